@@ -24,9 +24,14 @@ namespace ImageFilters.Tests
             return bitmap;
         }
 
+        private static string TempPng()
+        {
+            return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        }
+
         private static string SavePng(Bitmap bitmap)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            string path = TempPng();
             bitmap.Save(path, ImageFormat.Png);
             return path;
         }
@@ -35,7 +40,7 @@ namespace ImageFilters.Tests
         public void Enhance_WritesDestFileStretchedToFullRange()
         {
             string src = SavePng(LowContrast(40, 30));
-            string dest = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            string dest = TempPng();
             try
             {
                 filters.Enhance(src, dest);
@@ -57,9 +62,9 @@ namespace ImageFilters.Tests
         [Fact]
         public void Enhance_UnreadableSourceThrowsAndWritesNothing()
         {
-            string src = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            string src = TempPng();
             File.WriteAllText(src, "not an image");
-            string dest = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            string dest = TempPng();
             try
             {
                 Assert.Throws<OpenCVException>(() => filters.Enhance(src, dest));
