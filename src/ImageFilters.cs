@@ -151,10 +151,11 @@ namespace Garsario
         {
             Mat dst = new Mat();
             Mat Unsharp = new Mat();
-            Cv2.MedianBlur(edgeImg, dst, 3);
+            Mat blurred = new Mat();
+            Cv2.MedianBlur(edgeImg, blurred, 3);
             // The Laplacian is taken into CV_16S so that negative edge responses survive until
             // Abs. An 8-bit destination would clip them to 0.
-            Cv2.Laplacian(dst, dst, MatType.CV_16S, 3, 1, borderType: BorderTypes.Reflect101);
+            Cv2.Laplacian(blurred, dst, MatType.CV_16S, 3, 1, borderType: BorderTypes.Reflect101);
             dst = Cv2.Abs(dst * 2);
             // Converting to 8 bits saturates, so doubled edge magnitudes above 255 become 255.
             dst.ConvertTo(dst, MatType.CV_8UC3, 1, 0);
@@ -181,7 +182,7 @@ namespace Garsario
             CLAHE clahe = Cv2.CreateCLAHE(clipLimit, tileSize);
             Mat[] output = new Mat[3] { new Mat(), inRGB[1], inRGB[2] };
             clahe.Apply(inRGB[0], output[0]);
-            Sharpen1ch(output[0], output[0]);
+            output[0] = Sharpen1ch(output[0], output[0]);
             output[0].ConvertTo(output[0], MatType.CV_8UC1, 0.8f);
             Mat dst = new Mat();
             Cv2.Merge(output, dst);
@@ -208,7 +209,7 @@ namespace Garsario
             // kept.
             Mat[] output = new Mat[3] { new Mat(), inLab[1], inLab[2] };
             clahe.Apply(inLab[0], output[0]);
-            Sharpen1ch(output[0], output[0]);
+            output[0] = Sharpen1ch(output[0], output[0]);
             // Scaling by 0.8 lowers lightness, so 255 becomes 204. The final normalize in the
             // pipeline stretches the range back to 0..255.
             output[0].ConvertTo(output[0], MatType.CV_8UC1, 0.8f);

@@ -37,7 +37,7 @@ namespace ImageFilters.Tests
         }
 
         [Fact]
-        public void Enhance_WritesDestFileStretchedToFullRange()
+        public void Enhance_WritesDestFileStretchedToFullRangeAndSharpened()
         {
             string src = SavePng(LowContrast(40, 30));
             string dest = TempPng();
@@ -50,6 +50,8 @@ namespace ImageFilters.Tests
                     Cv2.MinMaxLoc(result.Reshape(1), out double min, out double max);
                     Assert.Equal(0, min);
                     Assert.Equal(255, max);
+                    // Sharpening outlines the dark block: the first column past its edge turns dark.
+                    Assert.True(result.At<Vec3b>(5, 13).Item1 < result.At<Vec3b>(5, 20).Item1 / 2);
                 }
             }
             finally
