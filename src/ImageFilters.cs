@@ -66,7 +66,10 @@ namespace Garsario
             // ImRead loads a 3-channel BGR image by default. An unreadable file yields an empty
             // Mat.
             Mat inputAsMat = Cv2.ImRead(filename);//converts it to a BGR
-            
+            if (inputAsMat.Empty())
+            {
+                throw new ArgumentException("Not a readable image file: " + filename, nameof(filename));
+            }
             Mat enhanced = EnhanceOpenCVImage(inputAsMat);
             System.Drawing.Image resultImg = OpenCvSharp.Extensions.BitmapConverter.ToBitmap(enhanced);
             inputAsMat.Dispose();
@@ -108,6 +111,10 @@ namespace Garsario
             // ImreadModes.Color forces 3 channels even for grayscale or alpha files, matching what
             // the pipeline expects.
             Mat input = Cv2.ImRead(srcFile, ImreadModes.Color);
+            if (input.Empty())
+            {
+                throw new ArgumentException("Not a readable image file: " + srcFile, nameof(srcFile));
+            }
             Mat dst = new Mat();
             Size tileGridSize = new Size(3, 3);
             input.CopyTo(dst);

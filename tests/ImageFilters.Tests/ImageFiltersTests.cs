@@ -69,7 +69,7 @@ namespace ImageFilters.Tests
             string dest = TempPng();
             try
             {
-                Assert.Throws<OpenCVException>(() => filters.Enhance(src, dest));
+                Assert.Throws<ArgumentException>(() => filters.Enhance(src, dest));
                 Assert.False(File.Exists(dest));
             }
             finally
