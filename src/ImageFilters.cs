@@ -22,11 +22,13 @@ namespace Garsario
         {
             // A new Bitmap is built from the input before conversion, and the caller's image is
             // left unchanged.
-            Mat inputAsMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(new System.Drawing.Bitmap(input));
-            inputAsMat = inputAsMat.Resize(new OpenCvSharp.Size(sz.Width, sz.Height));
+            System.Drawing.Bitmap inputBitmap = new System.Drawing.Bitmap(input);
+            Mat inputAsMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(inputBitmap);
+            inputBitmap.Dispose();
+            Cv2.Resize(inputAsMat, inputAsMat, new OpenCvSharp.Size(sz.Width, sz.Height));
             // BGRA2BGR expects a 4-channel Mat, as produced from a 32-bit-per-pixel bitmap. The
             // pipeline works on 3-channel BGR.
-            inputAsMat = inputAsMat.CvtColor(ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
+            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
             if (inputAsMat.Channels() != 3)
             {
                 return null;
@@ -47,8 +49,10 @@ namespace Garsario
         /// <returns></returns>
         public System.Drawing.Image EnhanceImage(System.Drawing.Image input)
         {
-            Mat inputAsMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(new System.Drawing.Bitmap(input));
-            inputAsMat = inputAsMat.CvtColor(ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
+            System.Drawing.Bitmap inputBitmap = new System.Drawing.Bitmap(input);
+            Mat inputAsMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(inputBitmap);
+            inputBitmap.Dispose();
+            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
             Mat enhanced = EnhanceOpenCVImage(inputAsMat);
             System.Drawing.Image resultImg = OpenCvSharp.Extensions.BitmapConverter.ToBitmap(enhanced);
             inputAsMat.Dispose();
@@ -125,6 +129,8 @@ namespace Garsario
             Cv2.Normalize(dst, dst, 0, 255, NormTypes.MinMax);
             // The output format follows the extension of destFile.
             Cv2.ImWrite(destFile, dst);
+            input.Dispose();
+            dst.Dispose();
         }
 
         /// <summary>
@@ -145,6 +151,8 @@ namespace Garsario
             clahe.Apply(inRGB[2], output[2]);
             Mat dst = new Mat();
             Cv2.Merge(output, dst);
+            clahe.Dispose();
+            foreach (Mat m in inRGB.Concat(output)) m.Dispose();
             return dst;
         }
 
@@ -222,6 +230,8 @@ namespace Garsario
             output[0].ConvertTo(output[0], MatType.CV_8UC1, 0.8f);
             Mat dst = new Mat();
             Cv2.Merge(output, dst);
+            clahe.Dispose();
+            foreach (Mat m in inLab.Concat(output)) m.Dispose();
             Cv2.CvtColor(dst, dst, ColorConversionCodes.Lab2BGR);
             return dst;
         }
@@ -256,6 +266,7 @@ namespace Garsario
             Cv2.Normalize(inRGB[1], inRGB[1], 0, 255, NormTypes.MinMax);
             Cv2.Normalize(inRGB[2], inRGB[2], 0, 255, NormTypes.MinMax);
             Cv2.Merge(inRGB, dst);
+            foreach (Mat m in inRGB) m.Dispose();
             return dst;
         }
 
