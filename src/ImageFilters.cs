@@ -28,7 +28,7 @@ namespace Garsario
             Cv2.Resize(inputAsMat, inputAsMat, new OpenCvSharp.Size(sz.Width, sz.Height));
             // BGRA2BGR expects a 4-channel Mat, as produced from a 32-bit-per-pixel bitmap. The
             // pipeline works on 3-channel BGR.
-            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
+            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the BGR type of Mat from the System.Drawing.Bitmap
             if (inputAsMat.Channels() != 3)
             {
                 return null;
@@ -52,7 +52,7 @@ namespace Garsario
             System.Drawing.Bitmap inputBitmap = new System.Drawing.Bitmap(input);
             Mat inputAsMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(inputBitmap);
             inputBitmap.Dispose();
-            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the ByGr type of Mat from the system.drawing.bitmap
+            Cv2.CvtColor(inputAsMat, inputAsMat, ColorConversionCodes.BGRA2BGR); // get the BGR type of Mat from the System.Drawing.Bitmap
             Mat enhanced = EnhanceOpenCVImage(inputAsMat);
             System.Drawing.Image resultImg = OpenCvSharp.Extensions.BitmapConverter.ToBitmap(enhanced);
             inputAsMat.Dispose();
@@ -261,7 +261,7 @@ namespace Garsario
             Mat[] inRGB;
             Cv2.Split(input, out inRGB);
             // Each channel is stretched on its own, so the balance between channels can shift. A
-            // channel that is constant across the image is not stretched.
+            // channel that is constant across the image becomes 0.
             Cv2.Normalize(inRGB[0], inRGB[0], 0, 255, NormTypes.MinMax);
             Cv2.Normalize(inRGB[1], inRGB[1], 0, 255, NormTypes.MinMax);
             Cv2.Normalize(inRGB[2], inRGB[2], 0, 255, NormTypes.MinMax);
@@ -278,7 +278,7 @@ namespace Garsario
         /// </summary>
         private Mat ApplyBrightnessContrast(Mat input, double brightness, double contrast)
         {
-            //For eE, brightness and contrast correction, see:
+            //For brightness and contrast correction, see:
             // https://github.com/shimat/opencvsharp/issues/591
             // https://stackoverflow.com/questions/39308030/how-to-increase-the-contrast-of-an-image-in-python-opencv
             // https://stackoverflow.com/questions/50474375/how-to-improve-the-contrast-of-an-image-using-opencv-in-python-cv2-createclahe
