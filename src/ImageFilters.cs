@@ -192,11 +192,11 @@ namespace Garsario
         {
             // This converts the caller's Mat in place to YCrCb.
             Cv2.CvtColor(input, input, ColorConversionCodes.BGR2YCrCb);
-            Mat[] inRGB;
-            Cv2.Split(input, out inRGB);
+            Mat[] inYCrCb;
+            Cv2.Split(input, out inYCrCb);
             CLAHE clahe = Cv2.CreateCLAHE(clipLimit, tileSize);
-            Mat[] output = new Mat[3] { new Mat(), inRGB[1], inRGB[2] };
-            clahe.Apply(inRGB[0], output[0]);
+            Mat[] output = new Mat[3] { new Mat(), inYCrCb[1], inYCrCb[2] };
+            clahe.Apply(inYCrCb[0], output[0]);
             output[0] = Sharpen1ch(output[0], output[0]);
             output[0].ConvertTo(output[0], MatType.CV_8UC1, 0.8f);
             Mat dst = new Mat();
@@ -282,27 +282,27 @@ namespace Garsario
             // https://github.com/shimat/opencvsharp/issues/591
             // https://stackoverflow.com/questions/39308030/how-to-increase-the-contrast-of-an-image-in-python-opencv
             // https://stackoverflow.com/questions/50474375/how-to-improve-the-contrast-of-an-image-using-opencv-in-python-cv2-createclahe
-            double alpha = 0;
-            double beta = 0;
-            double input_range = 0;
-            double output_range = 0;
+            double shadow = 0;
+            double highlight = 0;
+            double scale = 0;
+            double offset = 0;
             Mat dst = new Mat();
             if (brightness != 0)
             {
                 if (brightness > 0)
                 {
-                    alpha = brightness;
-                    beta = 255;
+                    shadow = brightness;
+                    highlight = 255;
                 }
                 else
                 {
-                    alpha = 0;
-                    beta = 255 + brightness;
+                    shadow = 0;
+                    highlight = 255 + brightness;
                 }
 
-                input_range = (beta - alpha) / 255d;
-                output_range = alpha;
-                Cv2.AddWeighted(input, input_range, input, 0, output_range, dst);
+                scale = (highlight - shadow) / 255d;
+                offset = shadow;
+                Cv2.AddWeighted(input, scale, input, 0, offset, dst);
             }
             else
             {
