@@ -88,12 +88,10 @@ namespace Garsario
         /// <returns></returns>
         private Mat EnhanceOpenCVImage(Mat input)
         {
-            Mat dst = new Mat();
             Size tileGridSize = new Size(3, 3);
-            input.CopyTo(dst);
             // Denoising runs before contrast stretching and CLAHE so that those steps do not
             // amplify noise.
-            dst = Denoise(input);
+            Mat dst = Denoise(input);
             dst = ContrastStretch(dst);
             // The mild per-channel clip limit of 1.4 goes first. The stronger 4.0 limit applies to
             // lightness only, so colors are not pushed apart twice.
@@ -119,10 +117,8 @@ namespace Garsario
             {
                 throw new ArgumentException("Not a readable image file: " + srcFile, nameof(srcFile));
             }
-            Mat dst = new Mat();
             Size tileGridSize = new Size(3, 3);
-            input.CopyTo(dst);
-            dst = Denoise(input);
+            Mat dst = Denoise(input);
             dst = ContrastStretch(dst);
             dst = CLAHE_BGR(dst, 1.4, tileGridSize);
             dst = CLAHE_Lab(dst, 4.0, tileGridSize);
